@@ -1,0 +1,8 @@
+using UnityEngine;
+using Steamworks.Data;
+
+public class LobbyButton : MonoBehaviour
+{
+    public Lobby AssociatedLobby { get; private set; }
+    public void Initialize(Lobby lobby) { AssociatedLobby = lobby; }
+}
