@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Unity.Netcode;
 using Unity.Collections;
 
+public enum ChatChannel { Lobby, Team }
 
 public struct ChatMessageData : INetworkSerializable
 {
@@ -31,6 +33,38 @@ public partial class ChatManager : NetworkBehaviour
     public void SendChatMessage(string message, ChatChannel channel)
     {
         SendMessageServerRpc(message, channel);
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    private void SendMessageServerRpc(string message, ChatChannel channel, ServerRpcParams rpcParams = default)
+    {
+        LobbyPlayerData? sender = GetPlayerData(rpcParams.Receive.SenderClientId);
+        if (!sender.HasValue) return;
+
+        var messageData = new ChatMessageData
+        {
+            MessageContent = message,
+            SenderName = sender.Value.SteamName.ToString(),
+            Channel = channel,
+            SenderTeam = sender.Value.Team
+        };
+        if (channel == ChatChannel.Lobby)
+        {
+            ReceiveMessageClientRpc(messageData);
+            return;
+        }
+        var teamClientIds = new List<ulong>();
+        foreach (var player in LobbyManager.Instance.LobbyPlayers)
+        {
+            if (player.Team == sender.Value.Team) teamClientIds.Add(player.ClientId);
+        }
+        ReceiveMessageClientRpc(messageData, new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = teamClientIds } });
+    }
+
+    [ClientRpc]
+    private void ReceiveMessageClientRpc(ChatMessageData messageData, ClientRpcParams rpcParams = default)
+    {
+        UIManager.Instance.DisplayChatMessage(messageData);
     }
 
     private LobbyPlayerData? GetPlayerData(ulong clientId)

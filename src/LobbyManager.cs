@@ -10,6 +10,8 @@ using UnityEngine.SceneManagement;
 using Steamworks;
 using Steamworks.Data;
 
+public enum Team { Red, Blue }
+
 public struct LobbyPlayerData : INetworkSerializable, System.IEquatable<LobbyPlayerData>
 {
     public ulong SteamId;
