@@ -166,7 +166,7 @@ static class Program
 
     private static void Show(Transform t, int depth)
     {
-        if (!t.gameObject.activeSelf) return;
+        if (!t.gameObject.activeSelf || PlayerLoop.doomed.Contains(t.gameObject)) return;
         Console.WriteLine(new string(' ', 2 * depth) + t.gameObject.name + string.Concat(t.gameObject.components.Select(c => c.Shows)));
         foreach (var child in t.children) Show(child, depth + 1);
     }

@@ -158,8 +158,6 @@ namespace UnityEngine
             public override void Post(SendOrPostCallback d, object state) { posted.Enqueue(_ => d(state)); }
         }
 
-        static PlayerLoop() { SynchronizationContext.SetSynchronizationContext(new Context()); }
-
         internal static void Send(MonoBehaviour m, string message)
         {
             try { m.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(m, null); }
@@ -184,7 +182,7 @@ namespace UnityEngine
 
         public static void Tick()
         {
-            SynchronizationContext.SetSynchronizationContext(new Context());
+            if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(new Context());
             while (posted.TryDequeue(out var d))
             {
                 try { d(null); } catch (Exception e) { Debug.LogException(e); }
