@@ -96,6 +96,18 @@ public class Session : IDisposable
         player.Do($"type codeInputField {code}", $"type passwordInputField_Join {password}", "click joinLobbyButton");
     }
 
+    /// <summary>The first player hosts; the others join by code one by one.</summary>
+    protected static string Gather(params Player[] players)
+    {
+        string code = Host(players[0]);
+        foreach (var player in players.Skip(1))
+        {
+            JoinByCode(player, code);
+            players[0].Screen(s => Teams(s).Contains(" " + player.Name));
+        }
+        return code;
+    }
+
     /// <summary>The players in the order of the screen's team panels, e.g. "red: Alice* Carol | blue: Bob" (* marks the host star).</summary>
     protected static string Teams(string screen)
     {
