@@ -27,7 +27,6 @@ namespace Unity.Netcode
 
     public interface IReaderWriter
     {
-        bool IsReader { get; }
         void SerializeValue(ref ulong value);
         void SerializeValue(ref string value);
     }
@@ -36,7 +35,6 @@ namespace Unity.Netcode
     {
         private readonly TReaderWriter rw;
         public BufferSerializer(TReaderWriter rw) { this.rw = rw; }
-        public bool IsReader => rw.IsReader;
         public void SerializeValue(ref ulong value) { rw.SerializeValue(ref value); }
         public void SerializeValue(ref FixedString64Bytes value) { string s = value.ToString(); rw.SerializeValue(ref s); value = s; }
         public void SerializeValue(ref FixedString128Bytes value) { string s = value.ToString(); rw.SerializeValue(ref s); value = s; }
@@ -56,7 +54,6 @@ namespace Unity.Netcode
         public readonly BinaryWriter w;
         public Wire(byte[] data) { r = new BinaryReader(new MemoryStream(data)); }
         public Wire(Stream output) { w = new BinaryWriter(output); }
-        public bool IsReader => r != null;
         public void SerializeValue(ref ulong value) { if (r != null) value = r.ReadUInt64(); else w.Write(value); }
         public void SerializeValue(ref string value) { if (r != null) value = r.ReadString(); else w.Write(value ?? ""); }
 
@@ -81,13 +78,7 @@ namespace Unity.Netcode
         }
     }
 
-    public struct NetworkListEvent<T>
-    {
-        public enum EventType { Add, RemoveAt, Value, Clear, Full }
-        public EventType Type;
-        public T Value;
-        public int Index;
-    }
+    public struct NetworkListEvent<T> { }
 
     public abstract class NetworkListBase
     {
@@ -106,19 +97,19 @@ namespace Unity.Netcode
         public T this[int index]
         {
             get => items[index];
-            set { items[index] = value; Changed(NetworkListEvent<T>.EventType.Value, value, index); }
+            set { items[index] = value; Changed(); }
         }
 
-        public void Add(T item) { items.Add(item); Changed(NetworkListEvent<T>.EventType.Add, item, items.Count - 1); }
-        public void RemoveAt(int index) { T item = items[index]; items.RemoveAt(index); Changed(NetworkListEvent<T>.EventType.RemoveAt, item, index); }
-        public void Clear() { items.Clear(); Changed(NetworkListEvent<T>.EventType.Clear, default, 0); }
+        public void Add(T item) { items.Add(item); Changed(); }
+        public void RemoveAt(int index) { items.RemoveAt(index); Changed(); }
+        public void Clear() { items.Clear(); Changed(); }
         public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
-        private void Changed(NetworkListEvent<T>.EventType type, T value, int index)
+        private void Changed()
         {
             if (manager != null && manager.IsServer) manager.Replicate(this);
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Value = value, Index = index });
+            OnListChanged?.Invoke(new NetworkListEvent<T>());
         }
 
         internal override void Write(Wire wire)
@@ -131,7 +122,7 @@ namespace Unity.Netcode
         {
             items.Clear();
             for (int n = wire.r.ReadInt32(); n > 0; n--) items.Add((T)wire.Read(typeof(T), 0));
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Full });
+            OnListChanged?.Invoke(new NetworkListEvent<T>());
         }
     }
 
@@ -206,7 +197,6 @@ namespace Unity.Netcode
         public bool IsHost => IsServer && IsClient;
         public bool IsListening => IsServer || IsClient;
         public ulong LocalClientId { get; private set; }
-        public string DisconnectReason { get; private set; }
 
         internal readonly Dictionary<ulong, ulong> peers = new Dictionary<ulong, ulong>();
         internal ulong serverPeer;
@@ -333,7 +323,6 @@ namespace Unity.Netcode
                         break;
                     case Msg.Refused:
                         LocalClientId = m.r.ReadUInt64();
-                        DisconnectReason = m.r.ReadString();
                         Stop();
                         OnClientDisconnectCallback?.Invoke(LocalClientId);
                         break;
@@ -354,7 +343,7 @@ namespace Unity.Netcode
             if (!response.Approved)
             {
                 Debug.Log($"[Netcode] Connection of client {clientId} refused: {response.Reason}");
-                Send(peer, Msg.Refused, w => { w.w.Write(clientId); w.w.Write(response.Reason ?? ""); });
+                Send(peer, Msg.Refused, w => w.w.Write(clientId));
                 return;
             }
             peers[clientId] = peer;

@@ -87,7 +87,6 @@ namespace Steamworks
         internal static readonly Queue<Action> Callbacks = new Queue<Action>();
         internal static uint AppId;
         public static SteamId SteamId { get; private set; }
-        public static bool IsValid => SteamId.IsValid;
 
         /// <summary>Signs in the user that setting STEAM_USER names; the same name always has the same SteamId.</summary>
         public static void Init(uint appid, bool asyncCallbacks = true)
@@ -107,7 +106,7 @@ namespace Steamworks
 
         public static void Shutdown()
         {
-            if (!IsValid) return;
+            if (!SteamId.IsValid) return;
             var user = Store.Get<Store.User>("users", SteamId);
             if (user.Lobby != 0) new Lobby(user.Lobby).Leave();
             Store.EditUser(u => { u.Online = false; u.Tickets.Clear(); });

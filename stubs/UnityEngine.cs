@@ -369,7 +369,7 @@ namespace UnityEngine.InputSystem
 {
     public class InputAction
     {
-        public struct CallbackContext { public InputAction action; }
+        public struct CallbackContext { }
 
         private static readonly List<InputAction> all = new List<InputAction>();
         private readonly string binding;
@@ -384,7 +384,7 @@ namespace UnityEngine.InputSystem
         {
             foreach (var a in all.Where(a => a.enabled && string.Equals(a.binding, "<Keyboard>/" + key, StringComparison.OrdinalIgnoreCase)).ToArray())
             {
-                (down ? a.performed : a.canceled)?.Invoke(new CallbackContext { action = a });
+                (down ? a.performed : a.canceled)?.Invoke(new CallbackContext());
             }
         }
     }
