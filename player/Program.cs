@@ -75,12 +75,11 @@ static class Program
             lines.CompleteAdding();
         }) { IsBackground = true }.Start();
         var resume = DateTime.MinValue;
-        while (!PlayerLoop.Quitting)
+        for (PlayerLoop.Tick(); !PlayerLoop.Quitting; PlayerLoop.Tick())
         {
+            Thread.Sleep(16);
             while (DateTime.UtcNow >= resume && lines.TryTake(out string line)) resume = Command(line);
             if (DateTime.UtcNow >= resume && lines.IsCompleted) Application.Quit();
-            PlayerLoop.Tick();
-            Thread.Sleep(16);
         }
         PlayerLoop.Quit();
         return 0;
