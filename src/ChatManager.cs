@@ -44,7 +44,7 @@ public partial class ChatManager : NetworkBehaviour
         var messageData = new ChatMessageData
         {
             MessageContent = message,
-            SenderName = sender.Value.SteamName.ToString(),
+            SenderName = sender.Value.SteamName,
             Channel = channel,
             SenderTeam = sender.Value.Team
         };

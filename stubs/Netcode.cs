@@ -83,6 +83,7 @@ namespace Unity.Netcode
     public abstract class NetworkListBase
     {
         internal NetworkManager manager;
+        internal string key;
         internal abstract void Write(Wire wire);
         internal abstract void Read(Wire wire);
     }
@@ -246,7 +247,7 @@ namespace Unity.Netcode
             {
                 foreach (var f in b.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
-                    if (f.GetValue(b) is NetworkListBase list) { list.manager = this; lists[b.GetType().Name + "." + f.Name] = list; }
+                    if (f.GetValue(b) is NetworkListBase list) { list.manager = this; lists[list.key = b.GetType().Name + "." + f.Name] = list; }
                 }
                 b.OnNetworkSpawn();
             }
@@ -270,8 +271,7 @@ namespace Unity.Netcode
 
         internal void Replicate(NetworkListBase list)
         {
-            string key = lists.FirstOrDefault(e => e.Value == list).Key;
-            foreach (ulong peer in peers.Values) Send(peer, Msg.List, w => { w.w.Write(key); list.Write(w); });
+            foreach (ulong peer in peers.Values) Send(peer, Msg.List, w => { w.w.Write(list.key); list.Write(w); });
         }
 
         internal void SendRpc(ulong peer, NetworkBehaviour target, string method, object[] args)

@@ -45,9 +45,11 @@ namespace Steamworks
             return dir;
         }
 
+        private static string Record(string kind, ulong id) { return Path.Combine(Dir(kind), id.ToString()); }
+
         internal static T Get<T>(string kind, ulong id) where T : class
         {
-            string path = Path.Combine(Dir(kind), id.ToString());
+            string path = Record(kind, id);
             return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json) : null;
         }
 
@@ -73,7 +75,7 @@ namespace Steamworks
             using (lockFile)
             {
                 T value = change(Get<T>(kind, id));
-                if (value == null) File.Delete(Path.Combine(Dir(kind), id.ToString()));
+                if (value == null) File.Delete(Record(kind, id));
                 else Put(Dir(kind), id.ToString(), JsonSerializer.SerializeToUtf8Bytes(value, Json));
                 return value;
             }

@@ -12,7 +12,7 @@ public class VoiceTests : Session
     public VoiceTests()
     {
         // Half a second of a tone whose peak is a quarter of full scale.
-        string mic = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".raw");
+        string mic = Path.Combine(Directory.CreateDirectory(SteamDir).FullName, "mic.raw");
         File.WriteAllBytes(mic, Enumerable.Range(0, Samples).SelectMany(i => BitConverter.GetBytes((short)(i % 8 == 2 ? 8192 : -i % 8))).ToArray());
         alice = Start("Alice");
         bob = Start("Bob", mic);
