@@ -48,7 +48,8 @@ public class LobbyManager : NetworkBehaviour
 
     private const string HostAddressKey = "HostAddress";
     private const string LobbyCodeKey = "LobbyCode";
-    private const string LobbyPasswordKey = "LobbyPassword";
+    // Kept off the public lobby data: the host checks it at approval, a joiner sends it.
+    private string lobbyPassword = "";
 
     private const int MAX_PLAYERS_PER_TEAM = 4;
     private const int MAX_LOBBY_SIZE = 8;
@@ -149,15 +150,22 @@ public class LobbyManager : NetworkBehaviour
         }
         else
         {
-            if (request.Payload == null || request.Payload.Length < 8)
+            if (request.Payload == null || request.Payload.Length < 9 || request.Payload.Length < 9 + request.Payload[8])
             {
                 response.Approved = false;
                 return;
             }
             steamId = BitConverter.ToUInt64(request.Payload, 0);
+            int passwordLength = request.Payload[8];
+            if (Encoding.UTF8.GetString(request.Payload, 9, passwordLength) != lobbyPassword)
+            {
+                response.Approved = false;
+                response.Reason = "Wrong password.";
+                return;
+            }
 
-            byte[] ticketData = new byte[request.Payload.Length - 8];
-            Buffer.BlockCopy(request.Payload, 8, ticketData, 0, ticketData.Length);
+            byte[] ticketData = new byte[request.Payload.Length - 9 - passwordLength];
+            Buffer.BlockCopy(request.Payload, 9 + passwordLength, ticketData, 0, ticketData.Length);
             if (ticketData.Length == 0 || SteamUser.BeginAuthSession(ticketData, steamId) != BeginAuthResult.OK)
             {
                 response.Approved = false;
@@ -344,7 +352,7 @@ public class LobbyManager : NetworkBehaviour
 
         lobby.SetData(HostAddressKey, SteamClient.SteamId.ToString());
         lobby.SetData(LobbyCodeKey, shortLobbyCode);
-        lobby.SetData(LobbyPasswordKey, password);
+        lobbyPassword = password;
         lobby.SetPublic();
 
         networkManager.StartHost();
@@ -361,22 +369,26 @@ public class LobbyManager : NetworkBehaviour
             authTicket?.Cancel();
             authTicket = SteamUser.GetAuthSessionTicket();
             byte[] ticketData = authTicket?.Data ?? Array.Empty<byte>();
-            byte[] connectionData = new byte[8 + ticketData.Length];
+            byte[] passwordData = Encoding.UTF8.GetBytes(lobbyPassword);
+            byte[] connectionData = new byte[9 + passwordData.Length + ticketData.Length];
             Buffer.BlockCopy(BitConverter.GetBytes((ulong)SteamClient.SteamId), 0, connectionData, 0, 8);
-            Buffer.BlockCopy(ticketData, 0, connectionData, 8, ticketData.Length);
+            connectionData[8] = (byte)passwordData.Length;
+            Buffer.BlockCopy(passwordData, 0, connectionData, 9, passwordData.Length);
+            Buffer.BlockCopy(ticketData, 0, connectionData, 9 + passwordData.Length, ticketData.Length);
             networkManager.NetworkConfig.ConnectionData = connectionData;
             var transport = networkManager.GetComponent<FacepunchTransport>();
             transport.targetSteamId = ulong.Parse(lobby.GetData(HostAddressKey));
             networkManager.StartClient();
         }
         UIManager.Instance.ShowInLobbyPanel();
-        UIManager.Instance.UpdateLobbyInfoText(lobby.GetData(LobbyCodeKey), lobby.GetData(LobbyPasswordKey));
+        UIManager.Instance.UpdateLobbyInfoText(lobby.GetData(LobbyCodeKey), lobbyPassword);
     }
 
-    public async Task JoinLobby(Lobby lobby)
+    public async Task JoinLobby(Lobby lobby, string password = "")
     {
         try
         {
+            lobbyPassword = password;
             if (await lobby.Join() != RoomEnter.Success)
             { Debug.LogError("Failed to join lobby."); }
         }
@@ -392,10 +404,7 @@ public class LobbyManager : NetworkBehaviour
             if (lobbies != null && lobbies.Length > 0)
             {
                 Lobby lobbyToJoin = lobbies[0];
-                if (lobbyToJoin.GetData(LobbyPasswordKey) == password)
-                {
-                    await JoinLobby(lobbyToJoin);
-                }
+                await JoinLobby(lobbyToJoin, password);
             }
         }
         catch (Exception e) { Debug.LogError("An exception occurred: " + e.Message); }

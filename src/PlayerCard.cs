@@ -36,6 +36,7 @@ public class PlayerCard : MonoBehaviour
 
             Debug.Log("[UI] Clicked Mute button on OWN player card.");
             VoiceController.Instance.ToggleSelfMute();
+            isLocallyMuted = VoiceController.Instance.IsSelfMuted;
         }
         else
         {

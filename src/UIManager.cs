@@ -228,6 +228,7 @@ public class UIManager : MonoBehaviour
         foreach (var lobby in friendLobbies)
         {
             GameObject buttonInstance = Instantiate(lobbyButtonPrefab, friendsLobbyListContent);
+            lobbyButtonInstances.Add(buttonInstance);
             // Names are resolved one lobby at a time, so buttons appear progressively as Steam
             // info requests complete.
             string friendName = await GetFriendName(lobby.Owner.Id);
@@ -237,7 +238,6 @@ public class UIManager : MonoBehaviour
             // The lambda captures this iteration's lobbyButton and reads AssociatedLobby only when
             // clicked.
             buttonInstance.GetComponent<Button>().onClick.AddListener(async () => await OnFriendLobbyButtonClicked(lobbyButton.AssociatedLobby));
-            lobbyButtonInstances.Add(buttonInstance);
         }
     }
 
@@ -340,7 +340,7 @@ public class UIManager : MonoBehaviour
         // Resolves the owner's name again, only for the log line.
         string friendName = await GetFriendName(lobby.Owner.Id);
         Debug.Log($"Attempting to join {friendName}'s lobby ({lobby.Id})...");
-        await LobbyManager.Instance.JoinLobby(lobby);
+        await LobbyManager.Instance.JoinLobby(lobby, passwordInputField_Join.text);
     }
 
 

@@ -17,6 +17,7 @@ public class VoiceController : MonoBehaviour
 
     // A flag that we can set to true to completely disable microphone input
     private bool isSelfMuted = false;
+    public bool IsSelfMuted => isSelfMuted;
 
     private void Awake()
     {

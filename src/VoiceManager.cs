@@ -92,6 +92,8 @@ public class VoiceManager : MonoBehaviour
                 // PlayOneShot lets back-to-back packets overlap instead of cutting off the
                 // previous clip.
                 source.PlayOneShot(packetClip);
+                // Each packet gets its own clip, so it is released once it has played.
+                Destroy(packetClip, packetClip.length);
             }
             else
             {

@@ -17,7 +17,7 @@ namespace UnityEngine
     {
         public string name;
 
-        public static void Destroy(Object obj) { if (obj is GameObject go) PlayerLoop.doomed.Add(go); }
+        public static void Destroy(Object obj, float t = 0f) { if (obj is GameObject go) PlayerLoop.doomed.Add(go); }
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindFirstObjectByType<T>() where T : Object
@@ -254,6 +254,7 @@ namespace UnityEngine
     {
         internal float[] samples;
         internal int frequency;
+        public float length => samples.Length / (float)frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {

@@ -22,17 +22,21 @@ public class FriendLobbyTests : Session
         Player alice = Start("Alice"), bob = Start("Bob");
         Host(alice);
         bob.Do("click refreshButton", "click Alice's Lobby");
+        alice.WaitFor("refused: Wrong password.");
+        bob.WaitFor("[Client] Disconnected from server.");
+        bob.Do("type passwordInputField_Join 1234", "click Alice's Lobby");
         bob.Screen(s => Teams(s) == "red: Alice* | blue: Bob");
         alice.Screen(s => Teams(s) == "red: Alice* | blue: Bob");
     }
 
     [Fact]
-    public void SteamsJoinGame()
+    public void SteamsJoinGameNeedsThePassword()
     {
         Player alice = Start("Alice"), bob = Start("Bob");
         Host(alice);
         bob.Do("join Alice");
-        bob.Screen(s => Teams(s) == "red: Alice* | blue: Bob");
-        alice.Screen(s => Teams(s) == "red: Alice* | blue: Bob");
+        alice.WaitFor("refused: Wrong password.");
+        bob.WaitFor("[Client] Disconnected from server.");
+        Assert.Equal("red: Alice* | blue:", Teams(alice.Screen("CODE:")));
     }
 }

@@ -16,7 +16,9 @@ public class JoinTests : Session
         string code = Host(alice);
         bob.Do($"type codeInputField {code.ToLower()}", "type passwordInputField_Join 12345");
         Assert.Contains("joinLobbyButton (disabled)", bob.Screen("[12345]"));
-        bob.Do("type passwordInputField_Join 9999", "click joinLobbyButton", "wait 0.3");
+        bob.Do("type passwordInputField_Join 9999", "click joinLobbyButton");
+        alice.WaitFor("refused: Wrong password.");
+        bob.WaitFor("[Client] Disconnected from server.");
         Assert.Contains("findLobbyPanel", bob.Screen("[9999]"));
 
         JoinByCode(bob, code.ToLower());
@@ -45,7 +47,7 @@ public class JoinTests : Session
         Environment.SetEnvironmentVariable("STEAM_USER", "Mallory");
         SteamClient.Init(480, false);
         ulong aliceId = (await SteamMatchmaking.LobbyList.WithKeyValue("LobbyCode", code).RequestAsync())[0].Owner.Id;
-        byte[] stolenIdentity = BitConverter.GetBytes(aliceId).Concat(SteamUser.GetAuthSessionTicket().Data).ToArray();
+        byte[] stolenIdentity = BitConverter.GetBytes(aliceId).Append((byte)4).Concat("1234"u8.ToArray()).Concat(SteamUser.GetAuthSessionTicket().Data).ToArray();
         foreach (byte[] connectionData in new[] { stolenIdentity, new byte[4] })
         {
             var go = new GameObject("Mallory");

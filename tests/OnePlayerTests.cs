@@ -32,7 +32,7 @@ public class OnePlayerTests : Session
         Assert.Contains("startGameButton (disabled)", screen);
         string lobby = File.ReadAllText(SteamFiles("lobbies").Single());
         string aliceId = Path.GetFileName(SteamFiles("users").Single());
-        Assert.Contains($"\"HostAddress\":\"{aliceId}\",\"LobbyCode\":\"{code}\",\"LobbyPassword\":\"1234\"", lobby);
+        Assert.Contains($"\"Data\":{{\"HostAddress\":\"{aliceId}\",\"LobbyCode\":\"{code}\"}}", lobby);
     }
 
     [Fact]
